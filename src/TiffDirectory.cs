@@ -65,7 +65,7 @@ internal sealed class TiffDirectory
 	public bool Has(int tag) => entries.ContainsKey(tag);
 
 	/// <summary>Reads the first component of a numeric field.</summary>
-	public long GetLong(int tag, long defaultValue)
+	public long GetLong(int tag, long defaultValue = 0)
 	{
 		var values = GetLongs(tag);
 		// Returns the default for an absent or empty field.
