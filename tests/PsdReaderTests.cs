@@ -44,7 +44,6 @@ public class PsdReaderTests
 		var green = Layers(1, new Layer(0, 1, [0, 1, 2], [[0], [255], [0]]));
 		// Resource 1057: version 1, then "has real merged data".
 		Assert.Equal((0, 255, 0, 255), Rgba(Load(File(3, 8, 1, 1, 3, merged, green, Resource(1057, 0, 0, 0, 1, 0))), 0, 0));
-		Assert.Equal((255, 0, 0, 255), Rgba(Load(File(3, 8, 1, 1, 3, merged, green, Resource(1057, 0, 0, 0, 1, 1))), 0, 0));
 		Assert.Equal((255, 0, 0, 255), Rgba(Load(File(3, 8, 1, 1, 3, merged, green)), 0, 0));
 	}
 

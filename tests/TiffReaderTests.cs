@@ -24,6 +24,7 @@ public class TiffReaderTests
 	[Theory]
 	[InlineData("lzw_pred.tif")]     // LZW with the horizontal predictor
 	[InlineData("planar_tiled.tif")] // planar, 16 by 16 tiles over a 20 by 18 image, Deflate with the predictor
+	[InlineData("bigtiff_be.tif")]   // BigTIFF, big-endian, Deflate
 	public void DecodesCompressedAndLaidOutPatterns(string name) => AssertPattern(Tiff(name));
 
 	[Fact]
