@@ -104,14 +104,14 @@ internal static class CcittDecoder
 		changes.Clear();
 		endOfBlock = false;
 		// a0 starts on an imaginary white element just before the row.
-		int a0 = -1;
+		int a0 = -1, next = 0;
 		bool white = true;
 		while (a0 < width)
 		{
 			// b1 is the first changing element on the reference row right of a0 and of the opposite colour to
-			// a0's; b2 the next one.
-			int i = 0;
-			while (i < reference.Count && (reference[i] <= a0 || (i % 2 == 0) != white)) i++;
+			// a0's; b2 the next one. The reference row's elements rise, and so does a0.
+			while (next < reference.Count && reference[next] <= a0) next++;
+			int i = (next % 2 == 0) == white ? next : next + 1;
 			int b1 = i < reference.Count ? reference[i] : width;
 			int b2 = i + 1 < reference.Count ? reference[i + 1] : width;
 			int start = Math.Max(a0, 0);
