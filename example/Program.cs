@@ -28,7 +28,7 @@ try
 	output.Write(rgba);
 	return 0;
 }
-catch (ImageDecodeException e)
+catch (Exception e) when (e is ImageDecodeException or ArgumentException or FormatException)
 {
 	Console.Error.WriteLine(e.Message);
 	return 1;

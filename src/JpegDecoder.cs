@@ -21,7 +21,7 @@ internal static class JpegDecoder
 
 	/// <summary>
 	/// Decodes a whole JPEG stream to interleaved samples. Unless <paramref name="keepYcc"/>, YCbCr comes back
-	/// as RGB and YCCK as CMYK, with ColorConverted set.
+	/// as RGB, with ColorConverted set, and YCCK as CMYK, with ColorConverted left false.
 	/// </summary>
 	public static CodecImage Decode(byte[] data, bool keepYcc)
 	{
@@ -48,7 +48,7 @@ internal static class JpegDecoder
 			return new CodecImage
 			{
 				Width = width, Height = height, Components = components, Precision = jpeg.Data_precision,
-				Samples = samples, ColorConverted = convert,
+				Samples = samples, ColorConverted = convert && jpeg.Out_color_space == J_COLOR_SPACE.JCS_RGB,
 			};
 		}
 		catch (Exception e) when (e is not ImageDecodeException)

@@ -20,6 +20,15 @@ public class JpegDecoderTests
 		AssertNear((230, 230, 230), Rgba(image, 27, 27));
 	}
 
+	[Fact]
+	public void DecodesACmykPageWhoseJpegIsAdobeYcck()
+	{
+		// 16 by 8, CMYK samples: left half (0, 0, 255, 0), right half (0, 128, 0, 64).
+		var image = Tiff("jpeg_ycck.tif");
+		AssertNear((255, 255, 0), Rgba(image, 2, 2));
+		AssertNear((191, 95, 191), Rgba(image, 13, 5));
+	}
+
 	private static void AssertNear((int, int, int) expected, (int r, int g, int b, int a) actual)
 	{
 		var (r, g, b) = expected;
