@@ -711,9 +711,10 @@ internal sealed class TiffPage
         private int YCbCrToRgb(int x, int y)
         {
             double maxVal = (1L << page.bitsPerSample[0]) - 1;
+            double chromaRange = (1L << page.bitsPerSample[0] - 1) - 1; // 127 for 8 bits
             double yv = (page.GetSample(x, y, 0) - refBlackWhite[0]) * maxVal / (refBlackWhite[1] - refBlackWhite[0]);
-            double cb = (page.GetSample(x, y, 1) - refBlackWhite[2]) * 127 / (refBlackWhite[3] - refBlackWhite[2]);
-            double cr = (page.GetSample(x, y, 2) - refBlackWhite[4]) * 127 / (refBlackWhite[5] - refBlackWhite[4]);
+            double cb = (page.GetSample(x, y, 1) - refBlackWhite[2]) * chromaRange / (refBlackWhite[3] - refBlackWhite[2]);
+            double cr = (page.GetSample(x, y, 2) - refBlackWhite[4]) * chromaRange / (refBlackWhite[5] - refBlackWhite[4]);
             cr *= 2 - 2 * lumaRed;
             cr += yv;
             cb *= 2 - 2 * lumaBlue;

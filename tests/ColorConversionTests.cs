@@ -18,6 +18,14 @@ public class ColorConversionTests
 	}
 
 	[Fact]
+	public void DecodesSixteenBitYCbCrTiffWithDefaultReferences()
+	{
+		var image = Tiff("ycbcr16.tif"); // red, blue
+		Assert.Equal((255, 0, 0, 255), Rgba(image, 0, 0));
+		Assert.Equal((0, 0, 255, 255), Rgba(image, 1, 0));
+	}
+
+	[Fact]
 	public void EncodesLinearLightWithTheSrgbCurve()
 	{
 		Assert.Equal(188, ColorConversion.LinearToSrgbByte(0.5));
